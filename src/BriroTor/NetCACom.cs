@@ -30,7 +30,7 @@ namespace BriroTor
         Dictionary<int, List<byte[]>> m_sealInfo = new Dictionary<int, List<byte[]>>();
         public bool IsNetCAInstall()
         {
-            if (!NetcaInterop.IsNetcaInstalled() || !NetcaYSTInterop.IsYSTInstalled())
+            if (!NetcaInterop.IsNetcaInstalled() || !WeltanoYSTInterop.IsYSTInstalled())
             {
                 return false;
             }
@@ -50,7 +50,7 @@ namespace BriroTor
                 m_sealInfo.Clear();
                 // The login parameter is passed to the mount call exactly as written.
                 string strLoginParam = "{\"accessTokenType\":2,\"bussinessSystemInfo\":\"YST_TEST_0001\"}";
-                NetcaYSTInterop.Get().MountAllCloudKeyWithNoLogin(strLoginParam);
+                WeltanoYSTInterop.Get().MountAllCloudKeyWithNoLogin(strLoginParam);
             }
             catch (Exception ex)
             {
@@ -119,7 +119,7 @@ namespace BriroTor
                 // fetches several kinds in one call.
                 if (sealType.Contains("STAFF"))
                 {
-                    NetcaYSTInterop.Get().GetStaffSeal(cert, ref m_sealInfo);
+                    WeltanoYSTInterop.Get().GetStaffSeal(cert, ref m_sealInfo);
                 }
                 if (sealType.Contains("ORGANIZATION"))
                 {
@@ -132,7 +132,7 @@ namespace BriroTor
                 }
                 if (sealType == "")
                 {
-                    NetcaYSTInterop.Get().GetStaffSeal(cert, ref m_sealInfo);
+                    WeltanoYSTInterop.Get().GetStaffSeal(cert, ref m_sealInfo);
                     NetcaInterop.Get().GetSealFromDevice(cert, NetcaInterop.NETCA_SEAL_TYPE_NETCA_SEAL, ref m_sealInfo);
                     NetcaInterop.Get().GetSealFromDevice(cert, NetcaInterop.NETCA_SEAL_TYPE_SES_SEAL, ref m_sealInfo);
                 }

@@ -1,5 +1,5 @@
 using Weltano;
-using WeltanoPkiLib;
+using NetcaPkiLib;
 using System;
 using System.Security.Cryptography.X509Certificates;
 
@@ -14,8 +14,8 @@ namespace BriroTor
             {
                 // The order matters: installation check, then service start, then mounting.
                 // Certificates can only be selected after the cloud keys are mounted.
-                WeltaNoCom com = new WeltaNoCom();
-                if (!com.IsWeltaNoInstall())
+                NetCACom com = new NetCACom();
+                if (!com.IsNetCAInstall())
                 {
                     Console.WriteLine("驱动未安装");
                     Console.ReadKey();

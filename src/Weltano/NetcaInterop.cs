@@ -344,7 +344,7 @@ namespace Weltano
         public bool GetSealFromDevice(Certificate cert,int type, ref Dictionary<int, List<byte[]>> sealInfo)
         {
             // The seal type is handed to the other interop first, before the device search starts.
-            NetcaYSTInterop.Get().SetUseSealType(type);
+            WeltanoYSTInterop.Get().SetUseSealType(type);
             List<byte[]> retData = new List<byte[]>();
             IntPtr hDeviceSet = IntPtr.Zero;
             // Returns false with nothing added to sealInfo when no device set is returned.

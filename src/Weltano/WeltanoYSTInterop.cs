@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using WeltanoPkiLib;
+using NetcaPkiLib;
 
 namespace Weltano
 {
