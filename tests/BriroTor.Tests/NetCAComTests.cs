@@ -1,0 +1,176 @@
+using BriroTor;
+using Weltano;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Xunit;
+
+// The tests share one device store (stubs/run makes it) and the interop singletons.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BriroTor.Tests
+{
+    public class NetCAComTests
+    {
+        static readonly string Store = Environment.GetEnvironmentVariable("DEVICE_STORE");
+
+        static byte[] CloudFile(string name)
+        {
+            return File.ReadAllBytes(Path.Combine(Store, "2-cloud", name));
+        }
+
+        static X509Certificate2 StoreCert(string name)
+        {
+            return X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(Store, name)));
+        }
+
+        static X509Certificate2 MountAndSelect(NetCACom com)
+        {
+            com.MountAllYSTCerts();
+            return com.SelectCert();
+        }
+
+        /// <summary>
+        /// Runs the built program with its input redirected, so Console.ReadKey does not wait.
+        /// </summary>
+        static string RunProgram(string libraryPath, string store, out int exitCode)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "BriroTor.dll"));
+            start.RedirectStandardOutput = true;
+            start.RedirectStandardInput = true;
+            start.Environment["LD_LIBRARY_PATH"] = libraryPath ?? Environment.GetEnvironmentVariable("LD_LIBRARY_PATH");
+            start.Environment["DEVICE_STORE"] = store ?? Store;
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                exitCode = process.ExitCode;
+                return output;
+            }
+        }
+
+        static int Run(string file, string arguments, string directory)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(file, arguments);
+            start.WorkingDirectory = directory;
+            start.RedirectStandardOutput = true;
+            using (Process process = Process.Start(start))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void DriversAreInstalled()
+        {
+            Assert.True(new NetCACom().IsNetCAInstall());
+        }
+
+        [Fact]
+        public void RunningServiceIsFound()
+        {
+            Assert.True(new NetCACom().StartYSTSerice());
+        }
+
+        [Fact]
+        public void ProgramRunsToItsEndSilently()
+        {
+            int exitCode;
+            Assert.Equal("", RunProgram(null, null, out exitCode));
+            Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void ProgramSaysWhenDriversAreMissing()
+        {
+            string loaderOnly = Directory.CreateTempSubdirectory().FullName;
+            try
+            {
+                string built = Environment.GetEnvironmentVariable("LD_LIBRARY_PATH").Split(':')[0];
+                File.Copy(Path.Combine(built, "kernel32.dll"), Path.Combine(loaderOnly, "kernel32.dll"));
+                int exitCode;
+                Assert.Equal("驱动未安装", RunProgram(loaderOnly, null, out exitCode).Split('\n')[0]);
+            }
+            finally
+            {
+                Directory.Delete(loaderOnly, true);
+            }
+        }
+
+        [Fact]
+        public void MountingAStoreWithNoCloudKeyFailsWithTheDriversMessage()
+        {
+            string empty = Directory.CreateTempSubdirectory().FullName;
+            try
+            {
+                int exitCode;
+                Assert.Equal("没有可挂载的云密钥\n", RunProgram(null, empty, out exitCode));
+            }
+            finally
+            {
+                Directory.Delete(empty, true);
+            }
+        }
+
+        [Fact]
+        public void SelectsTheValidSignatureCertificateOnlyWhileMounted()
+        {
+            NetCACom com = new NetCACom();
+            Assert.Equal(StoreCert("2-cloud/3-sign.pem").RawData, MountAndSelect(com).RawData);
+            WeltanoYSTInterop.Get().UnMountCloudKey();
+            Assert.ThrowsAny<Exception>(() => com.SelectCert());
+        }
+
+        [Fact]
+        public void ReadsEachKindOfSealForTheSelectedCertificate()
+        {
+            NetCACom com = new NetCACom();
+            X509Certificate2 cert = MountAndSelect(com);
+            byte[] staff1 = CloudFile("staff/1-staff");
+            byte[] staff2 = CloudFile("staff/2-staff");
+            byte[] organization = CloudFile("seals/1-1-organization");
+            byte[] personal = CloudFile("seals/2-2-personal");
+            Assert.Equal(new[] { staff1, staff2, organization, personal }, com.GetSealData(cert, ""));
+            Assert.Equal(new[] { staff1, staff2 }, com.GetSealData(cert, "STAFF"));
+            Assert.Equal(new[] { organization }, com.GetSealData(cert, "ORGANIZATION"));
+            Assert.Equal(new[] { personal }, com.GetSealData(cert, "ARTIFIFCIAL"));
+            Assert.Empty(com.GetSealData(StoreCert("1-local/1-sign.pem"), ""));
+        }
+
+        [Fact]
+        public void SignsWithTheCloudKeysSm2Key()
+        {
+            NetCACom com = new NetCACom();
+            X509Certificate2 cert = MountAndSelect(com);
+            byte[] digest = RandomNumberGenerator.GetBytes(32);
+            byte[] signature = Convert.FromBase64String(com.GetSignValue(cert, digest));
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, "cert.pem"), cert.ExportCertificatePem());
+                File.WriteAllBytes(Path.Combine(dir, "digest"), digest);
+                File.WriteAllBytes(Path.Combine(dir, "signature"), signature);
+                Assert.Equal(0, Run("openssl", "pkeyutl -verify -certin -inkey cert.pem -in digest -sigfile signature", dir));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void SignsOnlyASha1DigestWithAnRsaKey()
+        {
+            X509Certificate2 cert = StoreCert("1-local/1-sign.pem");
+            byte[] digest = SHA1.HashData(Encoding.UTF8.GetBytes("document"));
+            byte[] signature = Convert.FromBase64String(NetcaInterop.Get().signHash(cert, digest));
+            Assert.True(cert.GetRSAPublicKey().VerifyHash(digest, signature, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+            Assert.Null(NetcaInterop.Get().signHash(cert, new byte[32]));
+        }
+    }
+}
