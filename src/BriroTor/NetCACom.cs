@@ -84,9 +84,9 @@ namespace BriroTor
                 }
                 X509Certificate2 x509cert = new X509Certificate2(cert2);
 
-                // Dictionary.Add throws ArgumentException if the same serial is picked twice
-                // without a remount in between.
-                dictCert.Add(cert.SerialNumber, cert);
+                // The indexer replaces an earlier pick of the same serial, so the same certificate
+                // can be picked again without a remount in between.
+                dictCert[cert.SerialNumber] = cert;
 
                 return x509cert;
             }

@@ -10,7 +10,7 @@ namespace BriroTor
     /// </summary>
     public class NetCALogger
     {
-        public static string CommonApplicationDir = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\TrustReader";
+        public static string CommonApplicationDir = System.IO.Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "TrustReader");
 
         /// <summary>
         /// Appends one message plus CRLF; any failure, such as a missing folder, is swallowed so
@@ -20,7 +20,7 @@ namespace BriroTor
         {
             try
             {
-                string logPath = CommonApplicationDir + @"\NetCA_log.log";
+                string logPath = System.IO.Path.Combine(CommonApplicationDir, "NetCA_log.log");
                 System.IO.FileStream fs = new System.IO.FileStream(logPath, System.IO.FileMode.Append, System.IO.FileAccess.Write);
                 System.IO.StreamWriter m_streamWriter = new System.IO.StreamWriter(fs);
                 m_streamWriter.Write(msg);

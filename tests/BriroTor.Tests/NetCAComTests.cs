@@ -127,6 +127,15 @@ namespace BriroTor.Tests
         }
 
         [Fact]
+        public void SameCertificateCanBePickedTwice()
+        {
+            NetCACom com = new NetCACom();
+            X509Certificate2 first = MountAndSelect(com);
+            Assert.Equal(first, com.SelectCert());
+            Assert.NotEmpty(com.GetSealData(first, ""));
+        }
+
+        [Fact]
         public void ReadsEachKindOfSealForTheSelectedCertificate()
         {
             NetCACom com = new NetCACom();
@@ -171,6 +180,38 @@ namespace BriroTor.Tests
             byte[] signature = Convert.FromBase64String(NetcaInterop.Get().signHash(cert, digest));
             Assert.True(cert.GetRSAPublicKey().VerifyHash(digest, signature, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
             Assert.Null(NetcaInterop.Get().signHash(cert, new byte[32]));
+        }
+
+        [Fact]
+        public void FailedSigningIsLoggedInTheTrustReaderFolder()
+        {
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TrustReader");
+            string log = Path.Combine(dir, "NetCA_log.log");
+            bool hadDir = Directory.Exists(dir);
+            byte[] before = File.Exists(log) ? File.ReadAllBytes(log) : null;
+            Directory.CreateDirectory(dir);
+            try
+            {
+                Assert.Throws<NullReferenceException>(() => new NetCACom().GetSignValue(null, new byte[32]));
+                byte[] after = File.ReadAllBytes(log);
+                int start = before == null ? 0 : before.Length;
+                Assert.StartsWith("signHash:", Encoding.UTF8.GetString(after, start, after.Length - start));
+            }
+            finally
+            {
+                if (!hadDir)
+                {
+                    Directory.Delete(dir, true);
+                }
+                else if (before == null)
+                {
+                    File.Delete(log);
+                }
+                else
+                {
+                    File.WriteAllBytes(log, before);
+                }
+            }
         }
     }
 }
