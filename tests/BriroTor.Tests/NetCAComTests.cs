@@ -33,16 +33,9 @@ namespace BriroTor.Tests
             return com.SelectCert();
         }
 
-        /// <summary>
-        /// Runs the built program with its input redirected, so Console.ReadKey does not wait.
-        /// </summary>
-        static string RunProgram(string libraryPath, string store, out int exitCode)
+        static string Run(ProcessStartInfo start, out int exitCode)
         {
-            ProcessStartInfo start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "BriroTor.dll"));
             start.RedirectStandardOutput = true;
-            start.RedirectStandardInput = true;
-            start.Environment["LD_LIBRARY_PATH"] = libraryPath ?? Environment.GetEnvironmentVariable("LD_LIBRARY_PATH");
-            start.Environment["DEVICE_STORE"] = store ?? Store;
             using (Process process = Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd();
@@ -52,17 +45,16 @@ namespace BriroTor.Tests
             }
         }
 
-        static int Run(string file, string arguments, string directory)
+        /// <summary>
+        /// Runs the built program with its input redirected, so Console.ReadKey does not wait.
+        /// </summary>
+        static string RunProgram(string libraryPath, string store, out int exitCode)
         {
-            ProcessStartInfo start = new ProcessStartInfo(file, arguments);
-            start.WorkingDirectory = directory;
-            start.RedirectStandardOutput = true;
-            using (Process process = Process.Start(start))
-            {
-                process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return process.ExitCode;
-            }
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "BriroTor.dll"));
+            start.RedirectStandardInput = true;
+            start.Environment["LD_LIBRARY_PATH"] = libraryPath ?? Environment.GetEnvironmentVariable("LD_LIBRARY_PATH");
+            start.Environment["DEVICE_STORE"] = store ?? Store;
+            return Run(start, out exitCode);
         }
 
         [Fact]
@@ -164,7 +156,11 @@ namespace BriroTor.Tests
                 File.WriteAllText(Path.Combine(dir, "cert.pem"), cert.ExportCertificatePem());
                 File.WriteAllBytes(Path.Combine(dir, "digest"), digest);
                 File.WriteAllBytes(Path.Combine(dir, "signature"), signature);
-                Assert.Equal(0, Run("openssl", "pkeyutl -verify -certin -inkey cert.pem -in digest -sigfile signature", dir));
+                ProcessStartInfo verify = new ProcessStartInfo("openssl", "pkeyutl -verify -certin -inkey cert.pem -in digest -sigfile signature");
+                verify.WorkingDirectory = dir;
+                int exitCode;
+                Assert.Equal("Signature Verified Successfully\n", Run(verify, out exitCode));
+                Assert.Equal(0, exitCode);
             }
             finally
             {
