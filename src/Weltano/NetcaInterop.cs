@@ -485,9 +485,14 @@ namespace Weltano
             }
 
             NetcaPKICryptoFreeDevices(hDeviceSet);
+            if (!bfind)
+            {
+                return false;
+            }
 
-            // The entry is added even when no seal was found, so callers get an empty list for
-            // that type; Add throws if the same type is already present.
+            // The entry is added even when the matching key pair's device holds no seal, so
+            // callers get an empty list for that type; Add throws if the same type is already
+            // present.
             sealInfo.Add(type, retData);
             return true;
         }

@@ -229,9 +229,9 @@ namespace Weltano
         }
 
         /// <summary>
-        /// Always adds an entry under USE_SEAL_TYPE_STAFF and returns true, even when the native
-        /// call fails. A failure shows up only as an empty list. A second call with the same
-        /// dictionary throws, because Dictionary.Add rejects a duplicate key.
+        /// A failed lookup returns false and adds nothing. Otherwise adds an entry under
+        /// USE_SEAL_TYPE_STAFF, an empty list when there are no seals, and returns true. A second
+        /// call with the same dictionary throws, because Dictionary.Add rejects a duplicate key.
         /// </summary>
         public bool GetStaffSeal(Certificate cert, ref Dictionary<int, List<byte[]>> sealInfo)
         {
@@ -244,6 +244,10 @@ namespace Weltano
             IntPtr hSeal = IntPtr.Zero;
 
             ret = WeltanoYSTGetStaffSeal(SEAL_TYPE_PICTUTRE, certEncode, certEncode.Length, out hSeal);
+            if (ret != WELTANO_YSTCLOUDKEY_SUCCESS && ret != WELTANO_YSTCLOUDKEY_GETSEALINFO_EMPTY)
+            {
+                return false;
+            }
             if (ret == WELTANO_YSTCLOUDKEY_SUCCESS)
             {
                 // The seal handle itself is never passed to the free function. Only each stream is

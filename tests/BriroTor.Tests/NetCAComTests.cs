@@ -1,6 +1,8 @@
 using BriroTor;
 using Weltano;
+using NetcaPkiLib;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
@@ -141,6 +143,15 @@ namespace BriroTor.Tests
             Assert.Equal(new[] { organization }, com.GetSealData(cert, "ORGANIZATION"));
             Assert.Equal(new[] { personal }, com.GetSealData(cert, "ARTIFIFCIAL"));
             Assert.Empty(com.GetSealData(StoreCert("1-local/1-sign.pem"), ""));
+
+            // A seal lookup that fails, here with the cloud key unmounted, says so.
+            Certificate selected = new CertificateClass();
+            selected.Select("Device", "InValidity='True'&&CertType='Signature'&&DeviceType='71'");
+            WeltanoYSTInterop.Get().UnMountCloudKey();
+            Dictionary<int, List<byte[]>> sealInfo = new Dictionary<int, List<byte[]>>();
+            Assert.False(WeltanoYSTInterop.Get().GetStaffSeal(selected, ref sealInfo));
+            Assert.False(NetcaInterop.Get().GetSealFromDevice(selected, NetcaInterop.NETCA_SEAL_TYPE_NETCA_SEAL, ref sealInfo));
+            Assert.Empty(sealInfo);
         }
 
         [Fact]
