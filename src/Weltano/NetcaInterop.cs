@@ -160,7 +160,7 @@ namespace Weltano
         }
 
         /// <summary>
-        /// A non-zero module handle is enough to count as installed; the module stays loaded.
+        /// A non-zero module handle is enough to count as installed; the probe's handle is freed.
         /// </summary>
         public static bool IsNetcaInstalled()
         {
@@ -168,6 +168,7 @@ namespace Weltano
             hModule = LoadLibrary("NETCA_CRYPTO.dll");
             if (hModule != IntPtr.Zero)
             {
+                FreeLibrary(hModule);
                 return true;
             }
 
@@ -386,7 +387,14 @@ namespace Weltano
                     }
                     Marshal.Copy(buffer, 0, pBuffer, buffer.Length);
                     IntPtr hCert0 = NetcaPKICertNewCert(pBuffer, buffer.Length);
-                    if (hCert0 == IntPtr.Zero) { return false; }
+                    if (hCert0 == IntPtr.Zero)
+                    {
+                        Marshal.FreeHGlobal(pBuffer);
+                        NetcaPKICryptoFreeKeypair(hKeyPair);
+                        NetcaPKICryptoFreeDevice(hDevice);
+                        NetcaPKICryptoFreeDevices(hDeviceSet);
+                        return false;
+                    }
 
                     Marshal.FreeHGlobal(pBuffer);
 
@@ -400,6 +408,9 @@ namespace Weltano
                     {
                         if (NetcaPKICertEqual(hCert0, hCert1) == 0)
                         {
+                            NetcaPKICertFreeCert(hCert0);
+                            NetcaPKICertFreeCert(hCert1);
+                            NetcaPKICryptoFreeKeypair(hKeyPair);
                             continue;
 
                         }
@@ -436,7 +447,8 @@ namespace Weltano
                                     int nSealType = NetcaSealGetType(hSeal, iSealId);//获取印章类型
 
                                     // A NETCA-type seal yields its picture, an SES-type seal
-                                    // yields its seal data; a failed read skips that seal.
+                                    // yields its seal data; any other type or a failed read skips
+                                    // that seal.
                                     if (NETCA_SEAL_TYPE_NETCA_SEAL == nSealType)
                                     {
                                         nRet = NetcaSealGetPicture(hSeal, iSealId, out pData, out dataLen);//印章图片
@@ -453,6 +465,10 @@ namespace Weltano
                                         {
                                             continue;
                                         }
+                                    }
+                                    else
+                                    {
+                                        continue;
                                     }
                                     //获取印章数据
                                     byte[] buf = new byte[dataLen];
@@ -474,6 +490,16 @@ namespace Weltano
                             }
 
                         }
+                        else
+                        {
+                            NetcaSealFreeHandle(hSeal);
+                            NetcaPKICryptoFreeKeypair(hKeyPair);
+                        }
+                    }
+                    else
+                    {
+                        NetcaPKICertFreeCert(hCert0);
+                        NetcaPKICryptoFreeKeypair(hKeyPair);
                     }
                 }
                 NetcaPKICryptoFreeDevice(hDevice);
@@ -527,7 +553,7 @@ namespace Weltano
                 if (pBuffer == IntPtr.Zero) { return null; }
                 Marshal.Copy(buffer, 0, pBuffer, buffer.Length);
                 IntPtr hCert0 = NetcaPKICertNewCert(pBuffer, buffer.Length);
-                if (hCert0 == IntPtr.Zero) { return null; }
+                if (hCert0 == IntPtr.Zero) { Marshal.FreeHGlobal(pBuffer); return null; }
                 Marshal.FreeHGlobal(pBuffer);
 
                 // Purpose 2 matches NETCA_PKI_CERT_PURPOSE_SIGN, so only the signing key pair is
@@ -596,7 +622,7 @@ namespace Weltano
                 if (pBuffer == IntPtr.Zero) { return null; }
                 Marshal.Copy(buffer, 0, pBuffer, buffer.Length);
                 IntPtr hCert0 = NetcaPKICertNewCert(pBuffer, buffer.Length);
-                if (hCert0 == IntPtr.Zero) { return null; }
+                if (hCert0 == IntPtr.Zero) { Marshal.FreeHGlobal(pBuffer); return null; }
                 Marshal.FreeHGlobal(pBuffer);
 
                 IntPtr hKeyPair = NetcaPKICertGetCertKeyPair(hCert0, NETCA_PKI_SEARCH_KEYPAIR_FLAG_DEVICE, 2, null);

@@ -85,12 +85,15 @@ namespace Weltano
         }
 
         /// <summary>
-        /// The handle from this probe is never freed. A successful check therefore keeps the DLL
-        /// loaded, and Init loads it again, raising its reference count.
+        /// The handle from this probe is freed again; Init loads the DLL for its own use.
         /// </summary>
         public static bool IsYSTInstalled()
         {
             var address = LoadLibrary("WeltanoYSTCloudKey.dll");
+            if (address != 0)
+            {
+                FreeLibrary(address);
+            }
             return address != 0;
         }
 
