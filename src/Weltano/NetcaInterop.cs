@@ -428,7 +428,7 @@ namespace Weltano
                         }
                         int iSealCount = -1;
                         nRet = NetcaSealGetCount(hSeal, out iSealCount);
-                        if (nRet == NETCA_PKI_SUCCESS && iSealCount > 0)
+                        if (nRet == NETCA_SEAL_SUCCESS && iSealCount > 0)
                         {
                             int iSealId = 0;
                             IntPtr pSealName = IntPtr.Zero;
@@ -556,9 +556,8 @@ namespace Weltano
                 if (hCert0 == IntPtr.Zero) { Marshal.FreeHGlobal(pBuffer); return null; }
                 Marshal.FreeHGlobal(pBuffer);
 
-                // Purpose 2 matches NETCA_PKI_CERT_PURPOSE_SIGN, so only the signing key pair is
-                // looked up, on devices only.
-                IntPtr hKeyPair = NetcaPKICertGetCertKeyPair(hCert0, NETCA_PKI_SEARCH_KEYPAIR_FLAG_DEVICE, 2, null);
+                // Only the signing key pair is looked up, on devices only.
+                IntPtr hKeyPair = NetcaPKICertGetCertKeyPair(hCert0, NETCA_PKI_SEARCH_KEYPAIR_FLAG_DEVICE, NETCA_PKI_CERT_PURPOSE_SIGN, null);
 
                 NetcaPKICertFreeCert(hCert0);
 
@@ -625,7 +624,7 @@ namespace Weltano
                 if (hCert0 == IntPtr.Zero) { Marshal.FreeHGlobal(pBuffer); return null; }
                 Marshal.FreeHGlobal(pBuffer);
 
-                IntPtr hKeyPair = NetcaPKICertGetCertKeyPair(hCert0, NETCA_PKI_SEARCH_KEYPAIR_FLAG_DEVICE, 2, null);
+                IntPtr hKeyPair = NetcaPKICertGetCertKeyPair(hCert0, NETCA_PKI_SEARCH_KEYPAIR_FLAG_DEVICE, NETCA_PKI_CERT_PURPOSE_SIGN, null);
 
                 NetcaPKICertFreeCert(hCert0);
 
