@@ -75,14 +75,14 @@ namespace BriroTor
                 string szMatchCondition = "InValidity='True' && CertType='Signature'&&(DeviceType='71'||DeviceType='59')";
                 Certificate cert = new CertificateClass();
                 cert.Select(szDeviceName, szMatchCondition);
-                byte[] cert2 = (byte[])cert.Encode(ENCODE_FORMAT.ENCODE_FORMAT_DER);
+                byte[] certDer = (byte[])cert.Encode(ENCODE_FORMAT.ENCODE_FORMAT_DER);
                 // The field is only ever set to true here, never reset, so it stays true once any
                 // SM2 certificate has been picked.
                 if (cert.Match("Algorithm='SM2'") == 1)
                 {
                     bSM2Cert = true;
                 }
-                X509Certificate2 x509cert = new X509Certificate2(cert2);
+                X509Certificate2 x509cert = new X509Certificate2(certDer);
 
                 // The indexer replaces an earlier pick of the same serial, so the same certificate
                 // can be picked again without a remount in between.

@@ -89,12 +89,12 @@ namespace Weltano
         /// </summary>
         public static bool IsYSTInstalled()
         {
-            var address = LoadLibrary("WeltanoYSTCloudKey.dll");
-            if (address != 0)
+            var hModule = LoadLibrary("WeltanoYSTCloudKey.dll");
+            if (hModule != 0)
             {
-                FreeLibrary(address);
+                FreeLibrary(hModule);
             }
-            return address != 0;
+            return hModule != 0;
         }
 
         /// <summary>
@@ -239,7 +239,7 @@ namespace Weltano
         public bool GetStaffSeal(Certificate cert, ref Dictionary<int, List<byte[]>> sealInfo)
         {
             int ret;
-            List<byte[]> signatures = new List<byte[]>();
+            List<byte[]> seals = new List<byte[]>();
 
             // Passes the certificate as Encode(3) converted to bytes with the system default code
             // page.
@@ -267,12 +267,12 @@ namespace Weltano
                         // Copies the native stream into managed memory before freeing it, because
                         // the pointer is invalid after WeltanoYSTCloudKeyFreeMemory.
                         Marshal.Copy(pSeal, seal, 0, nSealLen);
-                        signatures.Add(seal);
+                        seals.Add(seal);
                         WeltanoYSTCloudKeyFreeMemory(pSeal);
                     }
                 }
             }
-            sealInfo.Add(USE_SEAL_TYPE_STAFF, signatures);
+            sealInfo.Add(USE_SEAL_TYPE_STAFF, seals);
             return true;
         }
 
@@ -287,8 +287,8 @@ namespace Weltano
             string msg = "调用云设备异常";
             nint ptrMsg = 0;
             int ptrLen = 0;
-            int sd = WeltanoYSTCloudKeyLastErrorMessage(out ptrMsg, out ptrLen);
-            if (sd != WELTANO_YSTCLOUDKEY_SUCCESS || ptrMsg == 0)
+            int ret = WeltanoYSTCloudKeyLastErrorMessage(out ptrMsg, out ptrLen);
+            if (ret != WELTANO_YSTCLOUDKEY_SUCCESS || ptrMsg == 0)
             {
                 return msg;
             }
@@ -325,8 +325,8 @@ namespace Weltano
             }
             nint outReply;
             int  outReplyLength;
-            int sd = WeltanoYSTMountAllCloudKeyWithNoLogin(byteConfig, byteConfig.Length, out outReply, out outReplyLength);
-            if (WELTANO_YSTCLOUDKEY_SUCCESS != sd)
+            int ret = WeltanoYSTMountAllCloudKeyWithNoLogin(byteConfig, byteConfig.Length, out outReply, out outReplyLength);
+            if (WELTANO_YSTCLOUDKEY_SUCCESS != ret)
             {
                 throw new Exception(GetCloudKeyLastErrorMsg());
             } else
