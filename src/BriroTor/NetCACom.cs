@@ -109,7 +109,7 @@ namespace BriroTor
                     return retData;
                 }
                 m_sealInfo.Clear();
-                var cert = dictCert[cert2.SerialNumber]; ;
+                var cert = dictCert[cert2.SerialNumber];
                 // A null type is treated as empty, which means fetch every kind below.
                 if (sealType == null)
                 {
@@ -164,8 +164,7 @@ namespace BriroTor
         {
             try
             {
-                string retStr = NetcaInterop.Get().signHash(cert2, hash);
-                return retStr;
+                return NetcaInterop.Get().signHash(cert2, hash);
             }
             catch (Exception ex)
             {

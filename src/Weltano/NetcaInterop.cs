@@ -164,8 +164,7 @@ namespace Weltano
         /// </summary>
         public static bool IsNetcaInstalled()
         {
-            IntPtr hModule = IntPtr.Zero;
-            hModule = LoadLibrary("NETCA_CRYPTO.dll");
+            IntPtr hModule = LoadLibrary("NETCA_CRYPTO.dll");
             if (hModule != IntPtr.Zero)
             {
                 FreeLibrary(hModule);
@@ -347,9 +346,8 @@ namespace Weltano
             // The seal type is handed to the other interop first, before the device search starts.
             WeltanoYSTInterop.Get().SetUseSealType(type);
             List<byte[]> retData = new List<byte[]>();
-            IntPtr hDeviceSet = IntPtr.Zero;
             // Returns false with nothing added to sealInfo when no device set is returned.
-            hDeviceSet = NetcaPKICryptoGetAllDevices(-1, 0);
+            IntPtr hDeviceSet = NetcaPKICryptoGetAllDevices(-1, 0);
             if (hDeviceSet == IntPtr.Zero)
             {
                 return false;
